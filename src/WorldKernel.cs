@@ -1,0 +1,85 @@
+using ComputeSharp;
+
+[ThreadGroupSize(DefaultThreadGroupSizes.X)]
+[GeneratedComputeShaderDescriptor]
+internal readonly partial struct WorldKernel : IComputeShader
+{
+    readonly ReadWriteBuffer<int> rows;
+    readonly int seed;
+    readonly int revision;
+    readonly int partitionOffset;
+    readonly int offset;
+
+    public WorldKernel(ReadWriteBuffer<int> rows, int seed, int revision, int partitionOffset, int offset)
+    {
+        this.rows = rows;
+        this.seed = seed;
+        this.revision = revision;
+        this.partitionOffset = partitionOffset;
+        this.offset = offset;
+    }
+
+    public void Execute()
+    {
+        var local = ThreadIds.X + offset;
+        var index = local + partitionOffset;
+        // Revisions repeat every 16, so revision 1 and 17 both give tile 0 and revision 5 gives
+        // tile 4.
+        var tile = (revision - 1) % 16;
+        uint value = (uint)seed;
+
+        // Skips index times 5 or 6 steps so each candidate begins where the previous one's draws
+        // end: five draws per candidate below tile 4, six from tile 4 on, matching the draws taken
+        // below. The loop grows linearly with index.
+        for (int i = 0; i < index * (tile < 4 ? 5 : 6); i++)
+        {
+            value = value * 1664525u + 1013904223u;
+        }
+
+        value = value * 1664525u + 1013904223u;
+        int width = 4 + (int)(value % 5);
+        value = value * 1664525u + 1013904223u;
+        int depth = 3 + (int)(value % 3);
+        value = value * 1664525u + 1013904223u;
+        int height = 2 + (int)(value % 5);
+        value = value * 1664525u + 1013904223u;
+        int solar = (int)(value % 4);
+        // For example, width 6, depth 4, height 4 with tile below 4 and solar 2 scores 1080, the
+        // maximum.
+        int score = 1000 - Hlsl.Abs(width - 6) * 25 - Hlsl.Abs(depth - 4) * 20 - Hlsl.Abs(height - (tile < 4 ? 4 : 3)) * 15 + (solar == 2 ? 80 : 0);
+        int kind = 0;
+
+        if (tile >= 4)
+        {
+            value = value * 1664525u + 1013904223u;
+            kind = (int)(value % 4);
+        }
+
+        value = value * 1664525u + 1013904223u;
+        // Seven ints per candidate, placed by local rather than index, so the buffer holds only
+        // this dispatch's rows.
+        var row = local * 7;
+        rows[row] = width;
+        rows[row + 1] = depth;
+        rows[row + 2] = height;
+        rows[row + 3] = solar;
+        rows[row + 4] = kind;
+        rows[row + 5] = (int)(value % 3);
+        rows[row + 6] = score;
+    }
+}
+
+[ThreadGroupSize(DefaultThreadGroupSizes.X)]
+[GeneratedComputeShaderDescriptor]
+public readonly partial struct CrossDescriptorKernel(ReadOnlyBuffer<int> input, ReadWriteBuffer<int> output, int rightCount, int partitionOffset, int offset) : IComputeShader
+{
+    public void Execute()
+    {
+        var local = ThreadIds.X + offset;
+        var index = local + partitionOffset;
+        // Indices at or past rightCount wrap back once. With rightCount 3, index 4 reads right
+        // entry 1.
+        var rightIndex = index < rightCount ? index : index - rightCount;
+        output[local] = input[index] * 31 + input[rightCount + rightIndex];
+    }
+}

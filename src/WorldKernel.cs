@@ -68,18 +68,3 @@ internal readonly partial struct WorldKernel : IComputeShader
         rows[row + 6] = score;
     }
 }
-
-[ThreadGroupSize(DefaultThreadGroupSizes.X)]
-[GeneratedComputeShaderDescriptor]
-public readonly partial struct CrossDescriptorKernel(ReadOnlyBuffer<int> input, ReadWriteBuffer<int> output, int rightCount, int partitionOffset, int offset) : IComputeShader
-{
-    public void Execute()
-    {
-        var local = ThreadIds.X + offset;
-        var index = local + partitionOffset;
-        // Indices at or past rightCount wrap back once. With rightCount 3, index 4 reads right
-        // entry 1.
-        var rightIndex = index < rightCount ? index : index - rightCount;
-        output[local] = input[index] * 31 + input[rightCount + rightIndex];
-    }
-}

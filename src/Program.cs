@@ -891,7 +891,7 @@ static class Program
             pairwise = candidates.Where(x => Str(x, "role") == "candidate").Select(x =>
             {
                 string id = Str(x, "id"); var s = stats[id];
-                return new { id, candidateWins = s[3], benchmarkWins = s[4], pairs = b.Length, interpretation = "Empirical model comparison frequency only; paired identical model scenarios must be attested by the reviewer. Not a real-world success probability." };
+                return new { id, candidateWins = s[3], benchmarkWins = b.Length - s[3] - s[4], pairs = b.Length, interpretation = "Empirical model comparison frequency only; paired identical model scenarios must be attested by the reviewer. Not a real-world success probability." };
             }),
             candidateId = candidate.Id, benchmarkId = benchmark.Id, candidateWins = sign * (candidate.Sum * benchmark.Count - benchmark.Sum * candidate.Count) > 0, complete = false
         };

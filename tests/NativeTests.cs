@@ -151,8 +151,8 @@ public class NativeTests
         // Means: c 5.75, b 5, a 4.25, so the best candidate c beats the benchmark.
         Assert.Equal(["c", "b", "a"], result["rows"]!.AsArray().Select(r => (string)r!["id"]!));
         Assert.Equal("c", (string)result["candidateId"]!); Assert.True((bool)result["candidateWins"]!);
-        // a against 5,5,5,5: one win (9); c: three wins.
-        Assert.Equal(["a 1 4", "c 3 4"], result["pairwise"]!.AsArray().Select(p => $"{p!["id"]} {p["candidateWins"]} {p["pairs"]}"));
+        // a against 5,5,5,5: one win (9), one tie (5), two benchmark wins (1, 2); c: three wins, one tie.
+        Assert.Equal(["a 1 2 4", "c 3 0 4"], result["pairwise"]!.AsArray().Select(p => $"{p!["id"]} {p["candidateWins"]} {p["benchmarkWins"]} {p["pairs"]}"));
     }
 
     [Fact]
@@ -163,7 +163,7 @@ public class NativeTests
         // Lower is better: a wins on 1 and loses on 9, and its mean 5 ranks behind the benchmark's 3.
         Assert.Equal("lower", (string)results[1]!["direction"]!);
         Assert.Equal(["b", "a"], results[1]!["rows"]!.AsArray().Select(r => (string)r!["id"]!));
-        Assert.Equal(1, (int)results[1]!["pairwise"]![0]!["candidateWins"]!);
+        Assert.Equal("1 1", $"{results[1]!["pairwise"]![0]!["candidateWins"]} {results[1]!["pairwise"]![0]!["benchmarkWins"]}");
     }
 
     [Fact]

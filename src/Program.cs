@@ -79,7 +79,7 @@ static class Program
     static object GpuCross(JsonElement t, GraphicsDevice[] devices, int level)
     {
         int[] f = CrossFeatures(t); int count = t.GetProperty("rightCount").GetInt32(), chunks = CrossChunkCount(t);
-        (int IndexValue, int Value)[] winners = new (int, int)[chunks];
+        (int Index, int Value)[] winners = new (int, int)[chunks];
         Parallel.ForEach(GpuPartitions.Plan(chunks, devices.Length), range =>
         {
             using ReadOnlyBuffer<int> buffer = devices[range.Device].AllocateReadOnlyBuffer(f);
@@ -108,12 +108,12 @@ static class Program
             var winner = winners[c];
             // Each GPU winner must lie inside its own 64-wide block, and its distance must equal
             // the CPU recomputation. Either mismatch rejects the whole result.
-            if (winner.Item1 < start || winner.Item1 >= start + 64 || winner.Item2 != CrossDistance(f, leftRow ? source : 256 + source, leftRow ? 256 + winner.Item1 : winner.Item1)) throw new InvalidOperationException("GPU chemistry winner mismatch");
+            if (winner.Index < start || winner.Index >= start + 64 || winner.Value != CrossDistance(f, leftRow ? source : 256 + source, leftRow ? 256 + winner.Index : winner.Index)) throw new InvalidOperationException("GPU chemistry winner mismatch");
             var target = leftRow ? left[source] : right[source];
             // A strict less-than keeps the lowest index on ties, as long as chunks are visited in
             // ascending block order. This matches the CPU scan, which also keeps the first
             // minimum.
-            if (winner.Item2 < target[1]) { target[0] = winner.Item1; target[1] = winner.Item2; }
+            if (winner.Value < target[1]) { target[0] = winner.Index; target[1] = winner.Value; }
         }
         return CrossResult(t, left, right);
     }
@@ -273,7 +273,7 @@ static class Program
             // The kernel gets the base tile instead of the revision. Only (revision - 1) % 16
             // affects scores, and that fits in an int.
             int chunks = count / 64, size = t.GetProperty("candidatesPerTile").GetInt32(), seed = t.GetProperty("seed").GetInt32(), baseTile = (int)((Revision(t) - 1) % 16);
-            var winners = new (int IndexValue, int Value)[chunks];
+            var winners = new (int Index, int Value)[chunks];
             Parallel.ForEach(GpuPartitions.Plan(chunks, devices.Length), range =>
             {
                 using ReadWriteBuffer<int> result = devices[range.Device].AllocateReadWriteBuffer<int>(range.Count * 2);
@@ -344,7 +344,7 @@ static class Program
         int score = 10000000 - Math.Abs(orchard - 6000) * 100 - Math.Abs(civic - 4000) * 120 - Math.Abs(elevation - (tile < 4 ? 4000 : 3000)) * 80 + (exposure == 2 ? 160000 : 0);
         return [orchard, civic, elevation, exposure, biome, variant, score];
     }
-    static (int IndexValue, int Value) WorldWinner(int seed, long revision, int start, int count)
+    static (int Index, int Value) WorldWinner(int seed, long revision, int start, int count)
     {
         int tile = (int)((revision - 1) % 16), bestIndex = start, bestScore = int.MinValue;
         for (int i = start; i < start + count; i++)
@@ -359,7 +359,7 @@ static class Program
         }
         return (bestIndex, bestScore);
     }
-    static object ReducedWorldResult(JsonElement t, (int IndexValue, int Value)[] winners)
+    static object ReducedWorldResult(JsonElement t, (int Index, int Value)[] winners)
     {
         long baseRevision = Revision(t); int perTile = t.GetProperty("candidatesPerTile").GetInt32(), chunksPerTile = perTile / 64; string[] uses = ["research-pavilion", "residence", "garden", "sculpture"]; object[] output = new object[4];
         for (int tile = 0; tile < 4; tile++)
@@ -370,8 +370,8 @@ static class Program
             for (int i = 1; i < chunksPerTile; i++) { var next = winners[tile * chunksPerTile + i]; if (next.Value > best.Value) best = next; }
             // A GPU winner outside its tile's candidate range, or with a score that differs from
             // the CPU recomputation, rejects the result.
-            if (best.IndexValue < tile * perTile || best.IndexValue >= (tile + 1) * perTile) throw new InvalidOperationException("GPU winner outside assigned tile");
-            int[] row = LargeWorldRow(t.GetProperty("seed").GetInt32(), baseRevision + tile, best.IndexValue);
+            if (best.Index < tile * perTile || best.Index >= (tile + 1) * perTile) throw new InvalidOperationException("GPU winner outside assigned tile");
+            int[] row = LargeWorldRow(t.GetProperty("seed").GetInt32(), baseRevision + tile, best.Index);
             if (row[6] != best.Value) throw new InvalidOperationException("GPU winner score mismatch");
             // Tiles cycle through 16 positions. Altitude depends on the column (tile % 4), and
             // acreage on the row (tile / 4).

@@ -76,39 +76,39 @@ internal readonly partial struct LargeWorldKernel(
         var tile = (baseTile + i / 16384) % 16;
         var generator = unchecked((uint)((i + 1) * 747796405) ^ (uint)seed);
         generator = unchecked(generator * 1664525 + 1013904223);
-        var terrain = 4000 + (int)(generator % 4001);
+        var orchard = 4000 + (int)(generator % 4001);
         generator = unchecked(generator * 1664525 + 1013904223);
-        var moisture = 3000 + (int)(generator % 2001);
+        var civic = 3000 + (int)(generator % 2001);
         generator = unchecked(generator * 1664525 + 1013904223);
-        var baseHeight = 2000 + (int)(generator % 4001);
+        var elevation = 2000 + (int)(generator % 4001);
         generator = unchecked(generator * 1664525 + 1013904223);
-        var solar = (int)(generator % 4);
-        var kind = 0;
-        // Tiles 4 and above take one extra draw, so the palette draw for them comes from a later
+        var exposure = (int)(generator % 4);
+        var biome = 0;
+        // Tiles 4 and above take one extra draw, so the variant draw for them comes from a later
         // step in the sequence than for tiles 0 to 3.
         if (tile >= 4)
         {
             generator = unchecked(generator * 1664525 + 1013904223);
-            kind = (int)(generator % 4);
+            biome = (int)(generator % 4);
         }
 
         generator = unchecked(generator * 1664525 + 1013904223);
-        var palette = (int)(generator % 3);
+        var variant = (int)(generator % 3);
         // The lowest possible score is 10000000 - 200000 - 120000 - 240000. The highest is
         // 10160000, so the result stays well inside int.
         var score = 10000000
-            - Hlsl.Abs(terrain - 6000) * 100
-            - Hlsl.Abs(moisture - 4000) * 120
-            - Hlsl.Abs(baseHeight - (tile < 4 ? 4000 : 3000)) * 80
-            + (solar == 2 ? 160000 : 0);
+            - Hlsl.Abs(orchard - 6000) * 100
+            - Hlsl.Abs(civic - 4000) * 120
+            - Hlsl.Abs(elevation - (tile < 4 ? 4000 : 3000)) * 80
+            + (exposure == 2 ? 160000 : 0);
         // Each sample writes 7 ints in order, indexed by local. partitionOffset changes only the
         // generated values, not where they are stored.
-        output[local * 7 + 0] = terrain;
-        output[local * 7 + 1] = moisture;
-        output[local * 7 + 2] = baseHeight;
-        output[local * 7 + 3] = solar;
-        output[local * 7 + 4] = kind;
-        output[local * 7 + 5] = palette;
+        output[local * 7 + 0] = orchard;
+        output[local * 7 + 1] = civic;
+        output[local * 7 + 2] = elevation;
+        output[local * 7 + 3] = exposure;
+        output[local * 7 + 4] = biome;
+        output[local * 7 + 5] = variant;
         output[local * 7 + 6] = score;
     }
 }

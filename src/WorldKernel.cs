@@ -37,33 +37,33 @@ internal readonly partial struct WorldKernel : IComputeShader
         }
 
         value = value * 1664525u + 1013904223u;
-        int width = 4 + (int)(value % 5);
+        int orchard = 4 + (int)(value % 5);
         value = value * 1664525u + 1013904223u;
-        int depth = 3 + (int)(value % 3);
+        int civic = 3 + (int)(value % 3);
         value = value * 1664525u + 1013904223u;
-        int height = 2 + (int)(value % 5);
+        int elevation = 2 + (int)(value % 5);
         value = value * 1664525u + 1013904223u;
-        int solar = (int)(value % 4);
-        // For example, width 6, depth 4, height 4 with tile below 4 and solar 2 scores 1080, the
-        // maximum.
-        int score = 1000 - Hlsl.Abs(width - 6) * 25 - Hlsl.Abs(depth - 4) * 20 - Hlsl.Abs(height - (tile < 4 ? 4 : 3)) * 15 + (solar == 2 ? 80 : 0);
-        int kind = 0;
+        int exposure = (int)(value % 4);
+        // For example, orchard 6, civic 4, elevation 4 with tile below 4 and exposure 2 scores 1080,
+        // the maximum.
+        int score = 1000 - Hlsl.Abs(orchard - 6) * 25 - Hlsl.Abs(civic - 4) * 20 - Hlsl.Abs(elevation - (tile < 4 ? 4 : 3)) * 15 + (exposure == 2 ? 80 : 0);
+        int biome = 0;
 
         if (tile >= 4)
         {
             value = value * 1664525u + 1013904223u;
-            kind = (int)(value % 4);
+            biome = (int)(value % 4);
         }
 
         value = value * 1664525u + 1013904223u;
         // Seven ints per candidate, placed by local rather than index, so the buffer holds only
         // this dispatch's rows.
         var row = local * 7;
-        rows[row] = width;
-        rows[row + 1] = depth;
-        rows[row + 2] = height;
-        rows[row + 3] = solar;
-        rows[row + 4] = kind;
+        rows[row] = orchard;
+        rows[row + 1] = civic;
+        rows[row + 2] = elevation;
+        rows[row + 3] = exposure;
+        rows[row + 4] = biome;
         rows[row + 5] = (int)(value % 3);
         rows[row + 6] = score;
     }

@@ -361,7 +361,7 @@ static class Program
     }
     static object ReducedWorldResult(JsonElement t, (int Index, int Value)[] winners)
     {
-        long baseRevision = Revision(t); int perTile = t.GetProperty("candidatesPerTile").GetInt32(), chunksPerTile = perTile / 64; string[] uses = ["research-pavilion", "residence", "garden", "sculpture"]; object[] output = new object[4];
+        long baseRevision = Revision(t); int perTile = t.GetProperty("candidatesPerTile").GetInt32(), chunksPerTile = perTile / 64; string[] biomes = ["research-pavilion", "residence", "garden", "sculpture"]; object[] output = new object[4];
         for (int tile = 0; tile < 4; tile++)
         {
             // The best-scoring chunk winner per tile is chosen with a strict greater-than, so the
@@ -376,7 +376,7 @@ static class Program
             // Tiles cycle through 16 positions. Altitude depends on the column (tile % 4), and
             // acreage on the row (tile / 4).
             int selectedTile = (int)((baseRevision + tile - 1) % 16);
-            output[tile] = new { revision = baseRevision + tile, tile = selectedTile, altitude = -67 + selectedTile % 4 * 14, acreage = 26 + selectedTile / 4 * 8, orchardFraction = row[0] / 1000.0, civicFraction = row[1] / 1000.0, elevationFraction = row[2] / 1000.0, exposureBand = row[3], biome = uses[row[4]], variant = row[5], score = row[6] };
+            output[tile] = new { revision = baseRevision + tile, tile = selectedTile, altitude = -67 + selectedTile % 4 * 14, acreage = 26 + selectedTile / 4 * 8, orchardFraction = row[0] / 1000.0, civicFraction = row[1] / 1000.0, elevationFraction = row[2] / 1000.0, exposureBand = row[3], biome = biomes[row[4]], variant = row[5], score = row[6] };
         }
         return new { semanticHash = "millimetre-constraint-search-v2", baseRevision, comparisons = WorkItems(t), sourceHash = Str(t, "sourceHash"), tiles = output };
     }
@@ -405,7 +405,7 @@ static class Program
     {
         try { if (OperatingSystem.IsLinux() && File.ReadLines("/proc/cpuinfo").Take(256).FirstOrDefault(x => x.StartsWith("model name", StringComparison.OrdinalIgnoreCase)) is string line) return line.Split(':', 2)[1].Trim(); }
         catch { }
-        return System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture + " CPU";
+        return RuntimeInformation.ProcessArchitecture + " CPU";
     }
     static bool? PortableBattery()
     {
@@ -595,22 +595,22 @@ static class Program
         // Validate the complete assigned task before any adapter work or result display.
         JsonElement t = req.GetProperty("task"); Validate(t);
         int threads = Integer(req.GetProperty("threads"), 1, Environment.ProcessorCount);
-        int gpu = GpuDispatchLevel(req.GetProperty("gpuLevel"));
+        int gpuLevel = GpuDispatchLevel(req.GetProperty("gpuLevel"));
         var total = Stopwatch.StartNew(); var process = Process.GetCurrentProcess(); var cpuTime = process.TotalProcessorTime;
         bool optimal = req.TryGetProperty("optimal", out var optimalValue) && optimalValue.GetBoolean();
         // Only the large world and cross workloads run their CPU reference in parallel with the
         // GPU. Other kinds compute it first, on this thread.
-        bool concurrentReference = gpu > 0 && !optimal && Str(t, "kind") is "game-world-batch-v2" or "game-world-search-v3" or "medicine-reference-cross-v3";
+        bool concurrentReference = gpuLevel > 0 && !optimal && Str(t, "kind") is "game-world-batch-v2" or "game-world-search-v3" or "medicine-reference-cross-v3";
         // The clone gives the background task its own copy, independent of the request document
         // that is disposed after this reply.
         JsonElement cpuTask = t.Clone();
         Task<object>? references = concurrentReference ? Task.Run(() => Cpu(cpuTask, threads)) : null;
-        var measured = Stopwatch.StartNew(); object? cpuResult = concurrentReference ? null : Cpu(t, threads); TimeSpan elapsed = measured.Elapsed;
-        double cpuMs = elapsed.TotalMilliseconds;
+        var measured = Stopwatch.StartNew(); object? cpuResult = concurrentReference ? null : Cpu(t, threads);
+        double cpuMs = measured.Elapsed.TotalMilliseconds;
         object? result = cpuResult;
         string engine = $"Native CPU · up to {threads} threads";
         object? comparison = null; double gpuMs = 0; object[] usedGpus = [];
-        if (gpu > 0)
+        if (gpuLevel > 0)
         {
             LoadDevices();
             if (Devices.Count == 0) throw new InvalidOperationException(gpuError ?? "No compatible hardware GPU. Choose CPU mode.");
@@ -620,7 +620,7 @@ static class Program
             // spread over idle adapters.
             GraphicsDevice[] used = sourceGpu == -1 ? [.. Devices.Take(work)] : [Devices[sourceGpu]];
             // Timing decisions are cached per device choice, thread count, level, kind and size.
-            string key = sourceGpu + ":" + threads + ":" + gpu + ":" + Str(t, "kind") + ":" + work;
+            string key = sourceGpu + ":" + threads + ":" + gpuLevel + ":" + Str(t, "kind") + ":" + work;
             // The cache is re-measured after 64 uses, when Seen reaches 64. A fresh measurement
             // resets Seen to 0, and the update below increments it.
             bool measure = !Optimal.TryGetValue(key, out var decision) || decision.Seen >= 64;
@@ -628,15 +628,15 @@ static class Program
             {
                 // One identical warmup plus one measured pair. Output is still deterministic;
                 // later repetitions reuse the winner instead of repeatedly re-measuring.
-                if (optimal && measure) Gpu(t, used, gpu);
-                measured.Restart(); object gpuResult = Gpu(t, used, gpu); elapsed = measured.Elapsed; gpuMs = elapsed.TotalMilliseconds;
+                if (optimal && measure) Gpu(t, used, gpuLevel);
+                measured.Restart(); object gpuResult = Gpu(t, used, gpuLevel); gpuMs = measured.Elapsed.TotalMilliseconds;
                 if (references is not null) cpuResult = references.GetAwaiter().GetResult();
                 // The GPU output must serialize identically to the CPU reference, or nothing is
                 // returned.
                 if (JsonSerializer.Serialize(gpuResult, Json) != JsonSerializer.Serialize(cpuResult, Json)) throw new InvalidOperationException("GPU result did not match the fixed CPU reference. No result submitted.");
                 // The cache is cleared completely when it reaches 64 keys. The GPU is chosen only
                 // if it was strictly faster.
-                if (optimal && measure) { measured.Restart(); cpuResult = Cpu(t, threads); elapsed = measured.Elapsed; cpuMs = elapsed.TotalMilliseconds; if (Optimal.Count >= 64) Optimal.Clear(); decision = (gpuMs < cpuMs, cpuMs, gpuMs, 0); Optimal[key] = decision; }
+                if (optimal && measure) { measured.Restart(); cpuResult = Cpu(t, threads); cpuMs = measured.Elapsed.TotalMilliseconds; if (Optimal.Count >= 64) Optimal.Clear(); decision = (gpuMs < cpuMs, cpuMs, gpuMs, 0); Optimal[key] = decision; }
                 // In optimal mode, a cached CPU decision keeps the CPU result even after the GPU
                 // has run and matched.
                 if (!optimal || decision.Gpu) result = gpuResult;
@@ -791,8 +791,8 @@ static class Program
                     case "game-world-v1":
                     {
                         using ReadWriteBuffer<int> result = device.AllocateReadWriteBuffer<int>(range.Count * 7);
-                        int tile = (int)((Revision(t) - 1) % 16) + 1;
-                        for (int start = 0; start < range.Count; start += batch) device.For(Math.Min(batch, range.Count - start), new WorldKernel(result, t.GetProperty("seed").GetInt32(), tile, range.Offset, start));
+                        int revision = (int)((Revision(t) - 1) % 16) + 1;
+                        for (int start = 0; start < range.Count; start += batch) device.For(Math.Min(batch, range.Count - start), new WorldKernel(result, t.GetProperty("seed").GetInt32(), revision, range.Offset, start));
                         int[] packed = result.ToArray();
                         for (int i = 0; i < range.Count; i++) rows![range.Offset + i] = packed.AsSpan(i * 7, 7).ToArray();
                         break;
